@@ -110,7 +110,7 @@ namespace SoloCrates
             foreach (var box in page.GetComponentsInChildren<MenuScrollBox>(true))
                 if (box != null) try { box.RecalculateScrollHeight(); } catch { }
             Plugin.Log.LogInfo($"[SoloCrates] Added {added} row(s) to the game's Gameplay settings.");
-
+            Loc.DumpSeen();
         }
 
         /// <summary>
