@@ -386,7 +386,6 @@ namespace SoloCrates
         {
             foreach (var t in _titles)
                 if (t != null && t.text != _name) t.text = _name;
-            return;
         }
     }
 }
