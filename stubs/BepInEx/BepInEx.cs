@@ -71,7 +71,7 @@ namespace BepInEx.Configuration
         {
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
             if (saved.TryGetValue(section + "." + key, out var text))
-                try { entry.BoxedValue = Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); } catch { }
+                try { entry.Assign(Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)); } catch { }
             entries.Add(entry);
             Save();
             return entry;
@@ -116,13 +116,16 @@ namespace BepInEx.Configuration
         public object DefaultValue { get; }
         public ConfigDescription Description { get; }
 
-        // A value outside the entry's acceptable range is clamped; setting it writes the file.
+        // A value outside the entry's acceptable range is clamped.
+        internal void Assign(object value) => this.value = Description.AcceptableValues?.Clamp(value) ?? value;
+
+        // Setting the value writes the file.
         public object BoxedValue
         {
             get => value;
             set
             {
-                this.value = Description.AcceptableValues?.Clamp(value) ?? value;
+                Assign(value);
                 file.Save();
             }
         }
